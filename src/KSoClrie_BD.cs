@@ -269,18 +269,18 @@ namespace KSoClrieBD
 
         public Object AS_DataRequest(String ProviderName, Object Data)
         {
-            Object[] DATA;
-            // Any value other than DBNull must be an object array. Any other type fails the cast,
-            // and the general handler reports it as a COMException.
-            if (!(Data is DBNull))
-                DATA = (Object[])Data;
-            else
-            {
-                DATA = new Object[1];
-                DATA[0] = "";
-            }
+            Object[] DATA = null;
             try
             {
+                // Any value other than DBNull must be an object array. Any other type fails the cast,
+                // and the general handler reports it as a COMException.
+                if (!(Data is DBNull))
+                    DATA = (Object[])Data;
+                else
+                {
+                    DATA = new Object[1];
+                    DATA[0] = "";
+                }
                 return com.AS_DataRequest(ProviderName, DATA);
             }
             catch (System.ServiceModel.FaultException ex)
