@@ -75,8 +75,8 @@ namespace KSoClrieBD
         #region SERVICIO NATIVO KACTUS
 
         /// <summary>
-        /// This is the WCF channel proxy. It is replaced on every Set_Appserver call, and Dispose
-        /// closes only the current one.
+        /// This is the WCF channel proxy. Every Set_Appserver call aborts the previous one and
+        /// replaces it, and Dispose closes the current one.
         /// </summary>
         ServiceReference.IKSoClrieWCF com;
 
@@ -119,6 +119,9 @@ namespace KSoClrieBD
             g_valueA = valueA;
             g_valueB = valueB;
 
+            // The previous channel is often already faulted, so it is aborted rather than closed.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<IKSoClrieWCF>(valueA, valueB).Channel;
         }
 

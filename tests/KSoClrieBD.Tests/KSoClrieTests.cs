@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Threading;
@@ -49,6 +50,11 @@ namespace KSoClrieBD.Tests
             var kso = Cliente(address ?? Direccion(), "ana", out resultado, out dataOut, out error);
             Assert.Equal(0, resultado);
             return kso;
+        }
+
+        static IClientChannel Canal(KSoClrie kso)
+        {
+            return (IClientChannel)typeof(KSoClrie).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(kso);
         }
 
         public void Dispose()
@@ -263,9 +269,12 @@ namespace KSoClrieBD.Tests
             Object dataOut, pars = DBNull.Value, ownerData = "o";
             String error;
             KSoClrie rechazado = Cliente(address, "", out resultado, out dataOut, out error);
+            IClientChannel anterior = Canal(registros);
             Thread.Sleep(2000);
 
             Assert.Equal("[\"P\", 1, 0, \"\", [\"\"]]", registros.AS_GetRecords("P", 1, out recsOut, 0, null, ref pars, ref ownerData));
+            // The channel that the reconnect replaced is not left open.
+            Assert.Equal(CommunicationState.Closed, anterior.State);
             Assert.Equal(DBNull.Value, cambios.AS_ApplyUpdates("P", "delta", 0, out errorCount, ref ownerData));
             Assert.Equal(0, sql.EjecutarSQL(new Object[] { "select 1" }, out dataOut, out error));
             // The company is not replayed after the reconnect.
