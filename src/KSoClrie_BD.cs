@@ -21,7 +21,7 @@ namespace KSoClrieBD
         /// communication failure. Call this before any other member, because every call goes
         /// through the channel it creates.
         /// </summary>
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String endpointName, String address);
         Int32 ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError);
 
         /// <summary>
@@ -88,8 +88,8 @@ namespace KSoClrieBD
         object g_data_out;
         String g_Txterror;
 
-        String g_valueA;
-        String g_valueB;
+        String g_endpointName;
+        String g_address;
 
         /// <summary>
         /// This rebuilds the channel and logs in again with the stored login data. The contract
@@ -99,7 +99,7 @@ namespace KSoClrieBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_endpointName, g_address);
             // Only a result of 1 counts as a failed login here. If ProgramLogin hits a
             // communication error or timeout, it returns 0, so no exception is thrown and the
             // retried call runs on the new channel.
@@ -112,17 +112,17 @@ namespace KSoClrieBD
         /// <summary>
         /// Inicializa servicio WCF especificando sus parametros de configuración
         /// </summary>
-        /// <param name="valueA">Nombre Contrato WCF</param>
-        /// <param name="valueB">Connection String</param>
-        public void Set_Appserver(String valueA, String valueB)
+        /// <param name="endpointName">Nombre del endpoint cliente en la configuración</param>
+        /// <param name="address">Dirección del servicio</param>
+        public void Set_Appserver(String endpointName, String address)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_endpointName = endpointName;
+            g_address = address;
 
             // The previous channel is often already faulted, so it is aborted rather than closed.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<IKSoClrieWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<IKSoClrieWCF>(endpointName, address).Channel;
         }
 
         void OnChannelFaulted(object sender, EventArgs e)

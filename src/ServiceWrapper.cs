@@ -14,11 +14,11 @@ namespace KactusDiscovery
         /// </summary>
         public T Channel { get; private set; }
 
-        /// <param name="valueA">Nombre del endpoint cliente en la configuración</param>
-        /// <param name="valueB">Dirección del servicio</param>
-        public ServiceWrapper(String valueA, String valueB)
+        /// <param name="endpointName">Nombre del endpoint cliente en la configuración</param>
+        /// <param name="address">Dirección del servicio</param>
+        public ServiceWrapper(String endpointName, String address)
         {
-            Channel = new ChannelFactory<T>(valueA, new EndpointAddress(valueB)).CreateChannel();
+            Channel = new ChannelFactory<T>(endpointName, new EndpointAddress(address)).CreateChannel();
         }
     }
 }
