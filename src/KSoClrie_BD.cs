@@ -208,7 +208,7 @@ namespace KSoClrieBD
                 Params = "";
 
             Object[] PARAMETROS;
-            if (Params is Object[] && !(Params is DBNull))
+            if (Params is Object[])
                 PARAMETROS = (Object[])Params;
             else
             {
@@ -388,7 +388,7 @@ namespace KSoClrieBD
             {
                 // There is a single reconnect and retry on communication failure only.
                 InicializaServer();
-           return com.AS_RowRequest(ProviderName,
+                return com.AS_RowRequest(ProviderName,
                                                     Row,
                                                     RequestType,
                                                     ref OwnerData);
@@ -542,8 +542,7 @@ namespace KSoClrieBD
             {
                 // Communication failures and timeouts are not retried. They raise the inactivity
                 // message with two spaces after the type name.
-                DateTime dtServer = com.BuscarFechaServidor();
-                return dtServer;
+                return com.BuscarFechaServidor();
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -635,10 +634,7 @@ namespace KSoClrieBD
             try
             {
                 // The input must be an object array. DBNull is not converted here.
-                Object[] datain = (Object[])pDataIN;
-
-                Int32 iRes = com.GenerarRMT(datain);
-                return iRes;
+                return com.GenerarRMT((Object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
@@ -670,9 +666,7 @@ namespace KSoClrieBD
             try
             {
                 // The input must be an object array. DBNull is not converted here.
-                Object[] datain = (Object[])pDataIN;
-
-                com.AsignaEmpresa(datain);
+                com.AsignaEmpresa((Object[])pDataIN);
             }
             catch (System.ServiceModel.FaultException ex)
             {
